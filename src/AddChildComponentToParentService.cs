@@ -1,9 +1,11 @@
+using AgentModel;
 using AgentModel.Contract;
 using EditorModule.Messages.Commands;
 using EditorModule.MessageSystem;
 using FunctionalProgramming;
 using JalmenexAlta.Messages;
 using PluginsBridge.Application.Messages.PluginsAdapter;
+using PluginsBridge.Application.Properties;
 using PluginsBridge.Messages.CommandResults;
 using PluginsBridge.Messages.Commands;
 
@@ -42,5 +44,34 @@ namespace PluginsBridge.Application
 			_logAgent        = logAgent;
 			_timeoutProvider = timeoutProvider;
 		}
+
+		/// <summary>
+		/// Forwards the parent's id and the translated child to the plugin, and answers success or
+		/// failure. Only system errors are accepted, and go to the error handler. A timeout only
+		/// logs.
+		/// </summary>
+		public Task Handle(PluginsBridge.Messages.Commands.AddChildComponentCommand command) =>
+			_returnAddress.CreateChannel<SuccessfulResult>()
+				.MapSuccess(_ => command.Header.ResultChannel.Send(AddChildComponentResult.AsSuccess()))
+				.MapFailure(error => Task.WhenAll(
+					command.Header.ResultChannel.Send(AddChildComponentResult.AsFailure()),
+					error is SystemErrorResult systemError
+						? _errorHandler.Send(systemError.Exception)
+						: throw new UnhandledErrorResultException(error)))
+				.Let(tuple => tuple.Apply((ok, failure) => Trigger.Create(
+					ok,
+					failure,
+					_timeoutProvider.Start(5000,
+						() => _logAgent.Send(new LogMessage(
+							Resources.CommandResponseTimeoutExpired,
+							typeof(EditorModule.Messages.Commands.AddChildComponentCommand),
+							command.PluginUrn)), _errorHandler))))
+				.MapChannel(channel => _pluginsAdapter.Send(new ForwardMessage(
+					command.PluginUrn,
+					new EditorModule.Messages.Commands.AddChildComponentCommand(channel.CreateHeader())
+					{
+						ParentComponentUId = command.ParentComponentUId,
+						ChildComponent = Translator.To(command.ChildComponent)
+					})));
 	}
 }

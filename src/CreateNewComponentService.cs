@@ -99,6 +99,32 @@ internal class CreateNewComponentService : ICreateNewComponentService
                     ));
 
     /// <summary>
+    /// No name check: the plug-in names the component from its files. As for a create, a POU's
+    /// name is added to the cache before success is sent; errors go through
+    /// HandleCreateComponentByFileNamesError.
+    /// </summary>
+    public Task Handle(CreateComponentByFileNamesCommand c) =>
+        _returnAddress.Request(
+            ((Func<EditorResult, Task>)(result =>
+                result.Component.AsOption<EditorModule.Messages.PouComponent>()
+                    .Tap(pou => _pouInstanceNameCache.Send(new AddComponentName(pou.Name, c.ComponentUId, c.PluginUrn)))
+                    .Then(() => c.Header.ResultChannel.Send(KindResult.AsSuccess(Translator.From(result.Component), result.FileNames, result.TargetConnectionGroups)))),
+             (Func<ErrorResult, Task>)(error =>
+                HandleCreateComponentByFileNamesError(error, () => c.Header.ResultChannel.Send(KindResult.AsFailure(c.ComponentUId))))),
+            tuple => tuple.Apply((ok, failure) => Trigger.Create<EditorResult, ErrorResult>(ok, failure,
+                _timeoutProvider.Start(5000,
+                    () => _logAgent.Send(new LogMessage(Resources.CommandResponseTimeoutExpired,
+                        typeof(EditorModule.Messages.Commands.CreateComponentByFileNamesCommand), c.PluginUrn)),
+                    _errorHandler))),
+            (IMessageChannel<EditorResult> channel) => _pluginsAdapter.Send(new Messages.PluginsAdapter.ForwardMessage(c.PluginUrn,
+                new EditorModule.Messages.Commands.CreateComponentByFileNamesCommand(channel.CreateHeader())
+                {
+                    ComponentUId = c.ComponentUId,
+                    FileNames = c.FileNames,
+                    TargetComponents = ImmutableCollectionsMarshal.AsImmutableArray(c.TargetComponents.Select(Translator.To).ToArray())
+                })));
+
+    /// <summary>
     /// The failure report from sentErrorAction is started first, because arguments are evaluated
     /// left to right. The error then goes to the error handler for system errors or is shown as one
     /// message per project error. Any other result type throws after the failure send has already

@@ -23,7 +23,6 @@ using EditorModule.Messages.Commands.OnlineMode;
 using EditorModule.Messages.OnlineMode;
 using FunctionalProgramming;
 using MessageBus;
-using MessageBus.MessageHeaders;
 using PluginsBridge.Application.Properties;
 using PluginsBridge.Messages;
 using PluginsBridge.Messages.Commands;

@@ -71,7 +71,7 @@ internal sealed class ImportTagsService : IImportTagsService
                         new LogMessage
                         (
                             Resources.CommandResponseTimeoutExpired,
-                            typeof(LinkProgramsToTaskCommand),
+                            typeof(EditorModule.Messages.Commands.Modbus.LinkToDeviceCommand),
                             command.PluginUrn
                         )
                     ),

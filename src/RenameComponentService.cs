@@ -13,12 +13,13 @@ using AgentModel.Contract;
 using FunctionalProgramming;
 using MessageBus;
 using EditorModule.MessageSystem;
-using BrariTix.Messages.Commands;
+using JalmenexAlta.Messages.Commands;
 using RenameComponentCommand = PluginsBridge.Messages.Commands.RenameComponentCommand;
 using PluginsBridge.Application.Messages;
 using PluginsBridge.Messages.CommandResults;
 using Ninject;
 using PluginsBridge.Application.Properties;
+using PluginsAdapter = PluginsBridge.Application.Messages.PluginsAdapter;
 
 namespace PluginsBridge.Application
 {

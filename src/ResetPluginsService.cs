@@ -33,40 +33,38 @@ namespace PluginsBridge.Application
         private readonly IReturnAddress _returnAddress;
         private readonly IAgent<IPluginEventHandlerMessage> _pluginEventHandler;
         private readonly ITimeoutProvider _timeoutProvider;
-        private readonly FList<IMessageConsumer> _consumerList;
 
         public ResetPluginsService(
             [Named(Constants.ErrorHandler)] IAgent<Exception> errorHandler,
             [Named(Constants.LogAgent)] IAgent<LogMessage> logAgent,
-            IReturnAddress returnAddress, IAgent<IPluginEventHandlerMessage> pluginEventHandler, ITimeoutProvider timeoutProvider,
-            [Named(Constants.AllPlugins)] IEnumerable<IMessageConsumer> plugins)
+            IReturnAddress returnAddress, IAgent<IPluginEventHandlerMessage> pluginEventHandler, ITimeoutProvider timeoutProvider)
         {
             _errorHandler = errorHandler;
             _logAgent = logAgent;
             _returnAddress = returnAddress;
             _pluginEventHandler = pluginEventHandler;
             _timeoutProvider = timeoutProvider;
-            // The list is built once, at construction, from plugins registered for ResetCommand.
-            // Its count sizes the completion trigger.
-            _consumerList = plugins.Where(item => item.IsRegistered<ResetCommand>()).ToFList();
         }
 
-        public Task Handle(ResetPluginsCommand c)
+        public Task Handle(ResetPluginsCommand c, IReadOnlyCollection<IMessageConsumer> plugins)
         {
+            // The list is built from the given plugins registered for ResetCommand.
+            // Its count sizes the completion trigger.
+            var consumerList = plugins.Where(item => item.IsRegistered<ResetCommand>()).ToFList();
             // Prelude.Some() starts an option chain. The Where filter drops it when the list is
             // empty, so none of the later steps run.
             return
                 Prelude
                     .Some()
-                    .Where(_ => !_consumerList.IsEmpty)
+                    .Where(_ => !consumerList.IsEmpty)
                     .Map(_ => Prelude.Fun(() =>
                         Task.WhenAll(
                             _pluginEventHandler.Send(new Resume()),
                             c.Header.ResultChannel.Send(ResetPluginsResult.AsSuccess())
                             )))
-                    .Map(completedFunc => Trigger.CreateByCount(_consumerList.Count(), completedFunc))
+                    .Map(completedFunc => Trigger.CreateByCount(consumerList.Count(), completedFunc))
                     .Tap(allResetedTrigger => _pluginEventHandler.Send(new Pause(() =>
-                        Task.WhenAll(_consumerList.Select(plugin =>
+                        Task.WhenAll(consumerList.Select(plugin =>
                             Task.Run(() =>
                                 Trigger.Create((SuccessfulResult c) => allResetedTrigger.Signal(),
                                     (ErrorResult er) =>
@@ -87,7 +85,7 @@ namespace PluginsBridge.Application
                                                 typeof(ResetCommand), plugin.PluginUrn)).Then(allResetedTrigger.Signal),
                                         _errorHandler))
                                     .Let(trigger => plugin.SendMessage(
-                                        new ResetCommand(trigger.Channel.CreateHeader<SuccessfulResult>())))))))));
+                                        new ResetCommand(_returnAddress.CreateSingleMessageChannel(trigger).CreateHeader<SuccessfulResult>())))))))));
         }
     }
 }

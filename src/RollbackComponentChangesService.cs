@@ -14,6 +14,7 @@ using Ninject;
 using FunctionalProgramming;
 using PluginsBridge.Application.Properties;
 using EditorModule.Messages;
+using PluginsAdapter = PluginsBridge.Application.Messages.PluginsAdapter;
 
 namespace PluginsBridge.Application
 {
@@ -45,5 +46,35 @@ namespace PluginsBridge.Application
             _logAgent = logAgent;
             _instanceNameCache = instanceNameCache;
         }
+
+        /// <summary>
+        /// When the rolled-back component is a POU, its name is sent to the cache before the
+        /// caller hears success. Only system errors are accepted, and go to the error handler. A
+        /// timeout only logs.
+        /// </summary>
+        public Task Handle(RollbackComponentChangesCommand command) =>
+            _returnAddress.CreateChannel<EditorModule.Messages.CommandResults.RollbackComponentChangesResult>()
+                .MapSuccess(result => result.Component.AsOption<PouComponent>()
+                    .Tap(pou => _instanceNameCache.Send(new RenameComponentName(command.ComponentUId, pou.Name)))
+                    .Then(() => command.Header.ResultChannel.Send(RollbackComponentChangesResult.AsSuccess())))
+                .MapFailure(error => Task.WhenAll(
+                    command.Header.ResultChannel.Send(RollbackComponentChangesResult.AsFailure()),
+                    error is SystemErrorResult systemError
+                        ? _errorHandler.Send(systemError.Exception)
+                        : throw new UnhandledErrorResultException(error)))
+                .Let(tuple => tuple.Apply((ok, failure) => AgentModel.Trigger.Create(
+                    ok,
+                    failure,
+                    _timeoutProvider.Start(5000,
+                        () => _logAgent.Send(new LogMessage(
+                            Resources.CommandResponseTimeoutExpired,
+                            typeof(EditorModule.Messages.Commands.RollbackComponentChangesCommand),
+                            command.PluginUrn)), _errorHandler))))
+                .MapChannel(channel => _pluginsAdapter.Send(new PluginsAdapter.ForwardMessage(
+                    command.PluginUrn,
+                    new EditorModule.Messages.Commands.RollbackComponentChangesCommand(channel.CreateHeader())
+                    {
+                        ComponentUId = command.ComponentUId
+                    })));
     }
 }

@@ -38,6 +38,17 @@ namespace PluginsBridge.Application
 		}
 
 		/// <summary>
+		/// The reply channel's trigger routes the plugin's answer to HandleSuccess or HandleFail,
+		/// and StartSave sends the plugin's command with that channel's header.
+		/// </summary>
+		public Task Handle(SaveComponentCommand c) =>
+			_returnAddress.CreateChannel<SuccessfulResult>()
+				.MapSuccess(result => HandleSuccess(result, c))
+				.MapFailure(error => HandleFail(error, c))
+				.Let(tuple => tuple.Apply((ok, failure) => CreateTrigger((ok, failure), c)))
+				.MapChannel(channel => StartSave(channel, c));
+
+		/// <summary>
 		/// A command without a header gets a completed task, so nothing is sent.
 		/// </summary>
 		Task HandleSuccess(SuccessfulResult _, SaveComponentCommand c) =>

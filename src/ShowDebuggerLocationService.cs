@@ -41,6 +41,17 @@ namespace PluginsBridge.Application
         }
 
         /// <summary>
+        /// The reply channel's trigger routes the plugin's answer to HandleSuccess or HandleFail,
+        /// and StartShow sends the plugin's command with that channel's header.
+        /// </summary>
+        public Task Handle(ShowDebuggerLocationCommand c) =>
+            _returnAddress.CreateChannel<SuccessfulResult>()
+                .MapSuccess(result => HandleSuccess(result, c))
+                .MapFailure(error => HandleFail(error, c))
+                .Let(tuple => tuple.Apply((ok, failure) => CreateTrigger((ok, failure), c)))
+                .MapChannel(channel => StartShow(channel, c));
+
+        /// <summary>
         /// Sends success whatever the plugin returned, since the result itself is ignored.
         /// </summary>
         async Task HandleSuccess(SuccessfulResult _, ShowDebuggerLocationCommand c) =>

@@ -13,7 +13,6 @@ using AgentModel.Contract;
 using EditorModule.MessageSystem;
 using FunctionalProgramming;
 using MessageBus;
-using MessageBus.MessageHeaders;
 using JalmenexAlta.Messages.Commands;
 using PluginsBridge.Application.Messages;
 using PluginsBridge.Application.Messages.PluginsAdapter;

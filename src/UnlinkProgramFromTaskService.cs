@@ -11,7 +11,6 @@ using PluginsBridge.Application.Messages.PluginsAdapter;
 using System.Threading.Tasks;
 using PluginsBridge.Messages.Commands;
 using MessageBus;
-using MessageBus.MessageHeaders;
 
 namespace PluginsBridge.Application
 {

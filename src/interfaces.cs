@@ -40,7 +40,7 @@ namespace PluginsBridge.Application
 
   public interface IRemoveComponentService
   {
-    Task RemoveBy(RemoveComponentCommand c);
+    Task Handle(RemoveComponentCommand c);
   }
 
   public interface IRenameComponentService
@@ -67,7 +67,7 @@ namespace PluginsBridge.Application
   /// </summary>
   public interface ITimeoutProvider
   {
-    Timeout Start(int timeout, Func<Task> callback, IAgent<Exception> errorHandler);
+    Timeout Start(int timeout, Func<Task> onTimeout, IAgent<Exception> errorHandler);
   }
 
   public interface IUnlinkProgramFromTaskService
@@ -78,5 +78,55 @@ namespace PluginsBridge.Application
   public interface IVerifyComponentService
   {
     Task Handle(VerifyComponentCommand command);
+  }
+
+  public interface ISyncComponentNameService
+  {
+    Task Handle(SyncComponentNameCommand command);
+  }
+
+  public interface IImportTagsService
+  {
+    Task Handle(LinkToDeviceCommand command);
+  }
+
+  public interface IRollbackComponentChangesService
+  {
+    Task Handle(RollbackComponentChangesCommand command);
+  }
+
+  public interface IEnableOnlineModeService
+  {
+    Task Handle(EnableOnlineModeCommand command);
+  }
+
+  public interface IDisableOnlineModeService
+  {
+    Task Handle(DisableOnlineModeCommand command);
+  }
+
+  public interface IRemoveOnlineVariablesService
+  {
+    Task Handle(RemoveOnlineVariablesCommand command);
+  }
+
+  public interface IPollBreakpointsService
+  {
+    Task Handle(RequestBreakpointsCommand command);
+  }
+
+  public interface IRemoveAllBreakpointsService
+  {
+    Task Handle(RemoveAllBreakpointsCommand command);
+  }
+
+  public interface IRemoveDebuggerMarkerService
+  {
+    Task Handle(RemoveDebuggerMarkerCommand command);
+  }
+
+  public interface IShowDebuggerLocationService
+  {
+    Task Handle(ShowDebuggerLocationCommand command);
   }
 }

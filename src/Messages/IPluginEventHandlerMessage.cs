@@ -1,0 +1,9 @@
+namespace PluginsBridge.Application.Messages
+{
+  /// <summary>
+  /// A message for the plugin event handler.
+  /// </summary>
+  internal interface IPluginEventHandlerMessage
+  {
+  }
+}

@@ -1,0 +1,9 @@
+namespace PluginsBridge.Application.Messages
+{
+  /// <summary>
+  /// Drops every entry.
+  /// </summary>
+  internal sealed class ResetComponentNames : IInstanceNameCacheMessage
+  {
+  }
+}
