@@ -76,7 +76,8 @@ namespace AgentModel
             {
                 try
                 {
-                    reply?.SetResult(_handlers[message.GetType()](message));
+                    var answer = _handlers[message.GetType()](message);
+                    reply?.SetResult(answer);
                 }
                 catch (Exception e)
                 {
