@@ -226,7 +226,7 @@ public class JobTests
 
         Assert.True(result.IsSuccess);
         Assert.False(Assert.IsType<PluginEventHandler>(_host.Get<AgentModel.Contract.IAgent<Messages.IPluginEventHandlerMessage>>()).IsPaused);
-        await _host.StartRun(h => _host.Get<IVerifyComponentService>().Handle(new VerifyComponentCommand(h, PluginUrn, componentUId)), out _);
+        await _host.Get<IVerifyComponentService>().Handle(new VerifyComponentCommand(_host.Header(out _), PluginUrn, componentUId));
         Assert.IsType<KeyNotFoundException>(Assert.Single(_host.Errors.Received));
     }
 

@@ -49,8 +49,7 @@ internal sealed class TestHost
     /// </summary>
     public async Task<CommandResult> Run(Func<CommandHeader, Task> handle)
     {
-        var header = StartRun(handle, out var result);
-        await header;
+        await handle(Header(out var result));
         return await result.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
@@ -58,17 +57,17 @@ internal sealed class TestHost
         Assert.IsType<T>(await Run(handle));
 
     /// <summary>
-    /// Starts handling and gives the task of the result, for a result that comes later.
+    /// A header whose channel gives the result, for a result that comes later or not at all.
     /// </summary>
-    public Task StartRun(Func<CommandHeader, Task> handle, out Task<CommandResult> result)
+    public CommandHeader Header(out Task<CommandResult> result)
     {
         var reply = new TaskCompletionSource<CommandResult>(TaskCreationOptions.RunContinuationsAsynchronously);
         result = reply.Task;
-        return handle(Get<IReturnAddress>()
+        return Get<IReturnAddress>()
             .CreateSingleMessageChannel<CommandResult>(
                 r => Task.FromResult(reply.TrySetResult(r)),
                 e => Task.FromResult(reply.TrySetResult(e)))
-            .CreateHeader());
+            .CreateHeader();
     }
 
     public async Task<Guid> Create(string name, Urn? pluginUrn = null)
@@ -105,16 +104,16 @@ internal sealed class Recorder : IAgent<Exception>, IAgent<LogMessage>, IMessage
 }
 
 /// <summary>
-/// A plug-in that registers every command and answers each with what the given function returns,
+/// A plug-in that registers every command (or none) and answers each with what the given function returns,
 /// or not at all when it returns null.
 /// </summary>
-internal sealed class ScriptedPlugin(Func<Command, CommandResult?> answer, string urn = "urn:test:plugin") : IMessageConsumer
+internal sealed class ScriptedPlugin(Func<Command, CommandResult?> answer, string urn = "urn:test:plugin", bool registers = true) : IMessageConsumer
 {
     public readonly ConcurrentQueue<Command> Received = new();
 
     public Urn PluginUrn { get; } = new(urn);
 
-    public bool IsRegistered<TCommand>() where TCommand : Command => true;
+    public bool IsRegistered<TCommand>() where TCommand : Command => registers;
 
     public Task SendMessage(Command command)
     {
