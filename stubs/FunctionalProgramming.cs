@@ -131,8 +131,6 @@ namespace FunctionalProgramming
         public static FList<T> ToFList<T>(this IEnumerable<T> items) => new(items.ToImmutableList());
 
         public static Task Ignore(this Task task) => task;
-
-        public static Task AsTask(this Task task) => task;
     }
 
     /// <summary>
@@ -177,7 +175,7 @@ namespace FunctionalProgramming
 
         public static async Task Then<T>(this Task<T> task, Func<T, Task> next) => await next(await task);
 
-        public static Task AsTask(Task task) => task;
+        public static Task AsTask(this Task task) => task;
 
         public static Task<T> AsTask<T>(T value) => Task.FromResult(value);
     }

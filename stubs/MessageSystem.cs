@@ -50,10 +50,7 @@ namespace EditorModule.MessageSystem
     }
 
     public sealed class UnhandledErrorResultException(ErrorResult result)
-        : Exception($"Unhandled error result {result.GetType().Name}.")
-    {
-        public ErrorResult Result { get; } = result;
-    }
+        : Exception($"Unhandled error result {result.GetType().Name}.");
 
     public interface IMessageChannel
     {
