@@ -109,13 +109,13 @@ namespace Stubs
         };
 
         /// <summary>
-        /// Every component of this plug-in goes online; a breakpoint is set at the start of each
-        /// possible breakpoint's first range.
+        /// Every component of this plug-in goes online; a breakpoint is set at the start of the first
+        /// range of each possible breakpoint in one of its components.
         /// </summary>
         private EnableOnlineModeResult EnableOnlineMode(EnableOnlineModeCommand c)
         {
             _breakpoints.AddRange(c.PossibleBreakpoints
-                .Where(possible => !possible.Ranges.IsDefaultOrEmpty)
+                .Where(possible => _components.ContainsKey(possible.ComponentUId) && !possible.Ranges.IsDefaultOrEmpty)
                 .Select(possible => new Breakpoint
                 {
                     ComponentUId = possible.ComponentUId,

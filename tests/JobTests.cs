@@ -3,6 +3,7 @@ using EditorModule.MessageSystem;
 using PluginsBridge.Messages;
 using PluginsBridge.Messages.CommandResults;
 using PluginsBridge.Messages.Commands;
+using Stubs;
 using UniformResourceName;
 
 namespace PluginsBridge.Application.Tests;
@@ -233,16 +234,21 @@ public class JobTests
     [Fact]
     public async Task EnableOnlineMode_CombinesThePluginsComponentsChannelsAndBreakpoints()
     {
-        var componentUId = await _host.Create("Pump");
+        var valveUrn = new Urn("urn:test:valve");
+        var host = new TestHost(new StandInEditorPlugin(PluginUrn), new StandInEditorPlugin(valveUrn));
+        var pump = await host.Create("Pump");
+        var valve = await host.Create("Valve", valveUrn);
 
-        var result = await _host.Run<EnableOnlineModeResult>(h => _host.Get<IEnableOnlineModeService>()
-            .Handle(new EnableOnlineModeCommand(h, [PossibleBreakpointIn(componentUId)], Guid.NewGuid())));
+        var result = await host.Run<EnableOnlineModeResult>(h => host.Get<IEnableOnlineModeService>()
+            .Handle(new EnableOnlineModeCommand(h, [PossibleBreakpointIn(pump), PossibleBreakpointIn(valve)], Guid.NewGuid())));
 
+        Guid[] both = [.. new[] { pump, valve }.Order()];
         Assert.True(result.IsSuccess);
-        Assert.Equal([componentUId], result.ComponentUIds.ToArray());
-        Assert.Equal(componentUId, Assert.Single(result.VariableChannels).ComponentUId);
-        var breakpoint = Assert.Single(result.Breakpoints);
-        Assert.Equal((componentUId, "Pump.st", 3, 4, true), (breakpoint.ComponentUId, breakpoint.FileName, breakpoint.LineNumber, breakpoint.Offset, breakpoint.IsEnabled));
+        Assert.Equal(both, result.ComponentUIds.Order());
+        Assert.Equal(both, result.VariableChannels.Select(channel => channel.ComponentUId).Order());
+        Assert.Equal(both, result.Breakpoints.Select(breakpoint => breakpoint.ComponentUId).Order());
+        var breakpoint = result.Breakpoints.Single(breakpoint => breakpoint.ComponentUId == pump);
+        Assert.Equal(("Pump.st", 3, 4, true), (breakpoint.FileName, breakpoint.LineNumber, breakpoint.Offset, breakpoint.IsEnabled));
     }
 
     [Fact]
