@@ -3,7 +3,7 @@ namespace PluginsBridge.Application.Messages
   /// <summary>
   /// Asks for the distinct names held.
   /// </summary>
-  internal sealed class GetComponentNames : IInstanceNameCacheMessage
+  public sealed class GetComponentNames : IInstanceNameCacheMessage
   {
   }
 }

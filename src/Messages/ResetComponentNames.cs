@@ -3,7 +3,7 @@ namespace PluginsBridge.Application.Messages
   /// <summary>
   /// Drops every entry.
   /// </summary>
-  internal sealed class ResetComponentNames : IInstanceNameCacheMessage
+  public sealed class ResetComponentNames : IInstanceNameCacheMessage
   {
   }
 }
