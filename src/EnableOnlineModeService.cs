@@ -88,7 +88,8 @@ namespace PluginsBridge.Application
         /// while the id bag keeps both entries. For example, plugin A replying with ids 1 and 2 and
         /// channel X gives 1→X, 2→X and bag [1, 2]. An error reply that is a SystemErrorResult
         /// sends its exception to the error handler and calls SignalError on the shared trigger;
-        /// any other error type makes ThrowIfNone throw NotSupportedException.
+        /// any other error type calls SignalError too and then makes ThrowIfNone throw
+        /// NotSupportedException.
         /// </summary>
         public Task Handle(EnableOnlineModeCommand command)
             => Prelude.Some()
@@ -122,10 +123,10 @@ namespace PluginsBridge.Application
                                      .Then(() => result.Breakpoints.ForEach(breakpoints.Add))
                                      .Then(mainTrigger.Signal),
                                  er => Task.WhenAll(
+                                     mainTrigger.SignalError(),
                                      er.AsOption<SystemErrorResult>()
                                          .ThrowIfNone<NotSupportedException>()
-                                         .Tap(system => _errorHandler.Send(system.Exception)),
-                                     mainTrigger.SignalError()),
+                                         .Tap(system => _errorHandler.Send(system.Exception))),
                                  _timeoutProvider.Start(
                                      2000,
                                      () => _logAgent.Send(new LogMessage(

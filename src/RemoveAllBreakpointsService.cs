@@ -75,8 +75,8 @@ namespace PluginsBridge.Application
                               {
                                   // Per plugin, a success reply signals the main trigger. A
                                   // SystemErrorResult hands its exception to the error handler and
-                                  // signals an error, while any other error result makes
-                                  // ThrowIfNone throw NotSupportedException. The timeout is
+                                  // signals an error, while any other error result signals one and then
+                                  // makes ThrowIfNone throw NotSupportedException. The timeout is
                                   // started with 2000, not the 5000 of the single-plugin services;
                                   // when it runs out, a log entry names the editor-side command
                                   // type and this plugin's URN. The Tap then sends the command
@@ -84,10 +84,10 @@ namespace PluginsBridge.Application
                                   // trigger.
                                   return Prelude.Some(Trigger.Create<EditorModule.Messages.CommandResults.OnlineMode.RemoveAllBreakpointsResult, EditorModule.MessageSystem.ErrorResult>(
                                     successful => mainTrigger.Signal(),
-                                    er => Task.WhenAll(er.AsOption<SystemErrorResult>()
+                                    er => Task.WhenAll(mainTrigger.SignalError(),
+                                                       er.AsOption<SystemErrorResult>()
                                                          .ThrowIfNone<NotSupportedException>()
-                                                         .Tap(system => _errorHandler.Send(system.Exception)),
-                                                        mainTrigger.SignalError()),
+                                                         .Tap(system => _errorHandler.Send(system.Exception))),
                                     _timeoutProvider.Start(2000, 
                                                            () => _logAgent.Send(new LogMessage(Resources.CommandResponseTimeoutExpired, 
                                                                                                    typeof(EditorModule.Messages.Commands.OnlineMode.RemoveAllBreakpointsCommand), 

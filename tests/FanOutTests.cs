@@ -49,6 +49,20 @@ public class FanOutTests
     }
 
     [Fact]
+    public async Task AnErrorKindTheServiceDoesNotHandle_Throws_AfterTheFailureIsSent()
+    {
+        var host = new TestHost(ScriptedPlugin.Failing(new UserProjectErrorResult([])));
+
+        var enable = host.Header(out var enabled);
+        await Assert.ThrowsAsync<NotSupportedException>(() => host.Get<IEnableOnlineModeService>().Handle(new EnableOnlineModeCommand(enable, [], Guid.NewGuid())));
+        var remove = host.Header(out var removed);
+        await Assert.ThrowsAsync<NotSupportedException>(() => host.Get<IRemoveAllBreakpointsService>().Handle(new RemoveAllBreakpointsCommand(remove)));
+
+        Assert.False(Assert.IsType<EnableOnlineModeResult>(await enabled.WaitAsync(TimeSpan.FromSeconds(10))).IsSuccess);
+        Assert.False(Assert.IsType<RemoveAllBreakpointsResult>(await removed.WaitAsync(TimeSpan.FromSeconds(10))).IsSuccess);
+    }
+
+    [Fact]
     public async Task ASilentPlugin_IsLogged_AndCountsAsAnswered_FailedOrNotAtAll_ByService()
     {
         var host = new TestHost(new StandInEditorPlugin(PluginUrn), ScriptedPlugin.Silent("urn:test:silent"));
