@@ -20,7 +20,7 @@ using EditorModule.MessageSystem;
 using FunctionalProgramming;
 using Messages;
 using JalmenexAlta.Messages.Commands;
-using KindResult = PluginsBridge.Messages.CommandResults.CreateComponentResult;
+using BridgeCreateResult = PluginsBridge.Messages.CommandResults.CreateComponentResult;
 using EditorResult = EditorModule.Messages.CommandResults.CreateComponentResult;
 using EditorCreateComponentCommand = EditorModule.Messages.Commands.CreateComponentCommand;
 using PluginsAdapter = AgentModel.Contract.IAgent<Messages.PluginsAdapter.ForwardMessage>;
@@ -76,9 +76,9 @@ internal class CreateNewComponentService : ICreateNewComponentService
                                 .Then(
                                     Task.CompletedTask, () => result.Component.AsOption<EditorModule.Messages.PouComponent>()
                                         .Tap(pou => this._pouInstanceNameCache.Send(new AddComponentName(pou.Name, c.ComponentUId, c.PluginUrn))))
-                                .Then(() => c.Header.ResultChannel.Send(KindResult.AsSuccess(Translator.From(result.Component), result.FileNames, result.TargetConnectionGroups)))),
+                                .Then(() => c.Header.ResultChannel.Send(BridgeCreateResult.AsSuccess(Translator.From(result.Component), result.FileNames, result.TargetConnectionGroups)))),
                          (Func<ErrorResult, Task>)(error =>
-                            HandleCreateComponentError(error, () => c.Header.ResultChannel.Send(KindResult.AsFailure(c.ComponentUId))))),
+                            HandleCreateComponentError(error, () => c.Header.ResultChannel.Send(BridgeCreateResult.AsFailure(c.ComponentUId))))),
                         tuple => tuple.Apply((ok, failure) => Trigger.Create<EditorResult, ErrorResult>(ok, failure,
                             _timeoutProvider.Start(5000,
                                 () => _logAgent.Send(new LogMessage(Resources.CommandResponseTimeoutExpired,
@@ -94,7 +94,7 @@ internal class CreateNewComponentService : ICreateNewComponentService
                             }))),
 
                     () => Task.WhenAll(
-                        c.Header.ResultChannel.Send(KindResult.AsFailure(c.ComponentUId)),
+                        c.Header.ResultChannel.Send(BridgeCreateResult.AsFailure(c.ComponentUId)),
                         _messageBus.Send(new ShowMessageViewCommand(String.Format(Resources.ComponentNameAlreadyExists, c.ComponentName), JalmenexAlta.Messages.Commands.MessageIcon.Error, null))
                     ));
 
@@ -108,9 +108,9 @@ internal class CreateNewComponentService : ICreateNewComponentService
             ((Func<EditorResult, Task>)(result =>
                 result.Component.AsOption<EditorModule.Messages.PouComponent>()
                     .Tap(pou => _pouInstanceNameCache.Send(new AddComponentName(pou.Name, c.ComponentUId, c.PluginUrn)))
-                    .Then(() => c.Header.ResultChannel.Send(KindResult.AsSuccess(Translator.From(result.Component), result.FileNames, result.TargetConnectionGroups)))),
+                    .Then(() => c.Header.ResultChannel.Send(BridgeCreateResult.AsSuccess(Translator.From(result.Component), result.FileNames, result.TargetConnectionGroups)))),
              (Func<ErrorResult, Task>)(error =>
-                HandleCreateComponentByFileNamesError(error, () => c.Header.ResultChannel.Send(KindResult.AsFailure(c.ComponentUId))))),
+                HandleCreateComponentByFileNamesError(error, () => c.Header.ResultChannel.Send(BridgeCreateResult.AsFailure(c.ComponentUId))))),
             tuple => tuple.Apply((ok, failure) => Trigger.Create<EditorResult, ErrorResult>(ok, failure,
                 _timeoutProvider.Start(5000,
                     () => _logAgent.Send(new LogMessage(Resources.CommandResponseTimeoutExpired,

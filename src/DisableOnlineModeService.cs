@@ -56,21 +56,21 @@ namespace PluginsBridge.Application
         {
             // A plugin's result signals the shared trigger normally, while an error result signals
             // it as an error.
-            var returnResultChannel = Some((
+            var pluginTrigger = Some((
                 (DisableOnlineModeResult result) => countTrigger.Signal(),
                 (ErrorResult error) =>
                 {
-                    var t1 = countTrigger.SignalError();
+                    var errorSignal = countTrigger.SignalError();
 
                     // Only system errors carry an exception to forward to the error handler; any
                     // other error kind throws.
-                    var t2 = error switch
+                    var errorReport = error switch
                     {
                         SystemErrorResult sysError => _errorHandler.Send(sysError.Exception),
                         _ => throw new UnhandledErrorResultException(error),
                     };
 
-                    return Task.WhenAll(t1, t2);
+                    return Task.WhenAll(errorSignal, errorReport);
                 }))
                 .Map(tuple => tuple.Apply((ok, failure) =>
                     Trigger.Create(ok, failure,
@@ -86,7 +86,7 @@ namespace PluginsBridge.Application
 
             // The header ties the command to this plugin's single-message reply channel and its
             // timeout.
-            return returnResultChannel
+            return pluginTrigger
                 .Map(timeOutTrigger => 
                     _returnAddress.CreateSingleMessageChannel(timeOutTrigger).CreateHeader())
                 .Tap(header => plugin.SendMessage(new DisableOnlineModeCommand(header)))

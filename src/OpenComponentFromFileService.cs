@@ -90,22 +90,22 @@ namespace PluginsBridge.Application
                 {
                     // Every failure answers the caller with the original ComponentUId before the
                     // error details are routed to the footer.
-                    var mainCommand = command.Header.ResultChannel.Send(
+                    var failureReply = command.Header.ResultChannel.Send(
                         PluginsBridge.Messages.CommandResults.OpenComponentFromFileResult.AsFailure(command.ComponentUId));
-                    Task messageSystemErrorHandler;
+                    Task footerMessages;
                     switch (error)
                     {
                         // A system error puts its exception into the footer through the message
                         // bus.
                         case SystemErrorResult r:
-                            messageSystemErrorHandler =
+                            footerMessages =
                                 _messageBus.Send(new AddMessageToFooter(r.Exception));
                             break;
                         // A user project error adds one footer entry per listed error, formatted
                         // as code and text joined by a colon. For example, code 7 with text
                         // Missing becomes 7:Missing.
                         case UserProjectErrorResult r:
-                            messageSystemErrorHandler = r.Errors.ForEach(item =>
+                            footerMessages = r.Errors.ForEach(item =>
                                 _messageBus.Send(new AddMessageToFooter($"{item.Code}:{item.Text}")));
                             break;
                         // Any other error type throws, after the failure reply above has already
@@ -116,7 +116,7 @@ namespace PluginsBridge.Application
 
                     // Completes when both the caller's reply and the footer messages have been
                     // sent.
-                    return Task.WhenAll(mainCommand, messageSystemErrorHandler);
+                    return Task.WhenAll(failureReply, footerMessages);
                 })
                 .Let(tuple =>
                     tuple.Apply((ok, failure) => Trigger.Create(

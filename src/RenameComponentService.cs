@@ -83,23 +83,23 @@ namespace PluginsBridge.Application
                 // error-specific handling below.
                 Task errorNotification = c.Header.ResultChannel.Send(RenameComponentResult.AsFailure());
 
-                Task handleUserProjectErrors;
+                Task errorHandling;
                 // A system error goes to the error handler. Each user project error is shown as
                 // its own message, keeping its header. Any other ErrorResult type throws
                 // UnhandledErrorResultException.
                 switch (er)
                 {
                     case SystemErrorResult systemError:
-                        handleUserProjectErrors = _errorHandler.Send(systemError.Exception);
+                        errorHandling = _errorHandler.Send(systemError.Exception);
                         break;
                     case UserProjectErrorResult userError:
-                        handleUserProjectErrors = userError.Errors.ForEach(error => _messageBus.Send(new ShowMessageViewCommand(error.Text, header: error.Header)));
+                        errorHandling = userError.Errors.ForEach(error => _messageBus.Send(new ShowMessageViewCommand(error.Text, header: error.Header)));
                         break;
                     default:
                         throw new UnhandledErrorResultException(er);
                 }
 
-                return Task.WhenAll(errorNotification, handleUserProjectErrors);
+                return Task.WhenAll(errorNotification, errorHandling);
             });
 
             // The plugin URN picks which plugin receives the editor command, which carries the

@@ -63,17 +63,17 @@ namespace PluginsBridge.Application
                             c.Header.ResultChannel.Send(ResetPluginsResult.AsSuccess())
                             )))
                     .Map(completedFunc => Trigger.CreateByCount(consumerList.Count(), completedFunc))
-                    .Tap(allResetedTrigger => _pluginEventHandler.Send(new Pause(() =>
+                    .Tap(allResetTrigger => _pluginEventHandler.Send(new Pause(() =>
                         Task.WhenAll(consumerList.Select(plugin =>
                             Task.Run(() =>
-                                Trigger.Create((SuccessfulResult c) => allResetedTrigger.Signal(),
+                                Trigger.Create((SuccessfulResult c) => allResetTrigger.Signal(),
                                     (ErrorResult er) =>
                                     {
                                         // An error still counts toward the total. Only a
                                         // SystemErrorResult is accepted, and its exception goes to
                                         // the error handler. Any other error throws
                                         // UnhandledErrorResultException.
-                                        return Task.WhenAll(allResetedTrigger.Signal(),
+                                        return Task.WhenAll(allResetTrigger.Signal(),
                                             er
                                                 .AsOption<SystemErrorResult>()
                                                 .ThrowIfNone(() => new UnhandledErrorResultException(er))
@@ -82,7 +82,7 @@ namespace PluginsBridge.Application
                                     _timeoutProvider.Start(ResetPluginTimeout,
                                         () => _logAgent.Send(
                                             new LogMessage(Properties.Resources.CommandResponseTimeoutExpired,
-                                                typeof(ResetCommand), plugin.PluginUrn)).Then(allResetedTrigger.Signal),
+                                                typeof(ResetCommand), plugin.PluginUrn)).Then(allResetTrigger.Signal),
                                         _errorHandler))
                                     .Let(trigger => plugin.SendMessage(
                                         new ResetCommand(_returnAddress.CreateSingleMessageChannel(trigger).CreateHeader<SuccessfulResult>())))))))));

@@ -48,14 +48,14 @@ namespace PluginsBridge.Application
                             // The failure result is sent before the error is inspected, so it has
                             // already gone out even when an unrecognized error kind throws below;
                             // only SystemErrorResult exceptions reach the error handler.
-                            var notification1 = command.Header.ResultChannel.Send(PluginsBridge.Messages.CommandResults.UnlinkProgramFromTaskResult.AsFailure());
-                            var notification2 = er switch
+                            var failureReply = command.Header.ResultChannel.Send(PluginsBridge.Messages.CommandResults.UnlinkProgramFromTaskResult.AsFailure());
+                            var errorReport = er switch
                             {
                                 EditorModule.MessageSystem.SystemErrorResult e => _errorHandler.Send(e.Exception),
                                 _ => throw new EditorModule.MessageSystem.UnhandledErrorResultException(er)
                             };
 
-                            return Task.WhenAll(notification1, notification2);
+                            return Task.WhenAll(failureReply, errorReport);
                         }
                 );
 
