@@ -75,10 +75,7 @@ internal sealed class ImportTagsService : IImportTagsService
                             command.PluginUrn
                         )
                     ),
-                    TaskEx.AsTask
-                    (
-                        command.Header.ResultChannel.Send(LinkToDeviceResult.AsFailure())
-                    )
+                    command.Header.ResultChannel.Send(LinkToDeviceResult.AsFailure())
                 )
             )
         )
@@ -107,7 +104,7 @@ internal sealed class ImportTagsService : IImportTagsService
                                 SystemErrorResult systemError =>
                                     _messageBus.Send(new AddMessageToFooter(systemError.Exception)),
                                 UserProjectErrorResult userProjectError =>
-                                    ((IEnumerable<UserProjectError>)userProjectError.Errors)
+                                    userProjectError.Errors
                                     .ForEach
                                     (
                                         error =>
